@@ -228,7 +228,7 @@ namespace DBMapper
         OracleSQLEntity DefineCommandSQL(string sql, SQLType type, params KeyValuePair<Type, Object>[] entitys)
         {
             //===========定义命令============
-            OracleSQLEntity ent = new OracleSQLEntity(sql, type);
+            OracleSQLEntity ent = new OracleSQLEntity(sql, SQLType.Select);
 
             SqlBuilder.DefineCommandSQL(ent, AddOneDbParameter, sql, type, entitys);
 

@@ -1,5 +1,4 @@
 using System.Data.SqlClient;
-using DBMapper.Resources;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -143,7 +142,7 @@ namespace DBMapper
 
         private SqlServerSQLEntity DefineCommandSQL(String sql, SQLType type, params KeyValuePair<Type, Object>[] entitys)
         {
-            SqlServerSQLEntity entity = new SqlServerSQLEntity(sql, type);
+            SqlServerSQLEntity entity = new SqlServerSQLEntity(sql, SQLType.Select);
             SqlBuilder.DefineCommandSQL(entity, AddOneDbParameter, sql, type, entitys);
             return entity;
         }
@@ -194,8 +193,8 @@ namespace DBMapper
             // A null parameter object is described as typeof(object), so no parameters are taken
             // from it.
             Type aType = entity != null ? entity.GetType() : typeof(object);
-            // The Query overloads build their parameters through the Insert path; the SQLType
-            // passed here only selects how parameters are bound, not what the statement does.
+            // The SQLType passed here only selects how parameters are bound; DefineCommandSQL
+            // makes the statement a Select.
             return new SqlServerDbQuery<T>(this, DefineCommandSQL(sql, SQLType.Insert, new KeyValuePair<Type, object>(aType, entity)), typeof(T));
         }
         public override void Connection(String connString)

@@ -41,7 +41,7 @@ namespace DBMapper
         /// The extra types listed here are the only types besides T that results may be mapped
         /// onto.
         /// </summary>
-        internal SqlServerDbQuery(SqlServerDbMapper aMapper, SqlServerSQLEntity aSql,Type[] inlineTypes)
+        internal SqlServerDbQuery(SqlServerDbMapper aMapper, SqlServerSQLEntity aSql,params Type[] inlineTypes)
             : base(aMapper, aSql)
         {
             lstInlineTypes = new List<Type>();

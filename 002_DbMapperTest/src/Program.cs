@@ -18,7 +18,8 @@ namespace DbMapperTest
                 // value repeats every 10^8 ticks, which is 10 seconds.
                 int nseed=int.Parse(seed.Substring(seed.Length-8,8));
                 
-                using (IDbMapper mapper = DbMapper.DbMapper.CreateDbMapper(DbMapper.DbMapper.PROVIDER_ORACLE, "Password=test;User ID=test;Data Source=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST=localhost)(PORT=1521)))(CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME=testdb)));"))
+                System.Data.Common.DbProviderFactories.RegisterFactory(DBMapper.DbMapper.PROVIDER_ORACLE, System.Data.OracleClient.OracleClientFactory.Instance);
+                using (IDbMapper mapper = DBMapper.DbMapper.CreateDbMapper(DBMapper.DbMapper.PROVIDER_ORACLE, "Password=test;User ID=test;Data Source=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST=localhost)(PORT=1521)))(CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME=testdb)));"))
                 {
 
                     #region 准备数据

@@ -1,0 +1,9 @@
+namespace DBMapper
+{
+    /// <summary>
+    /// The join arguments that SqlBuilder.AddOneDbParameterHandler4 takes.
+    /// </summary>
+    public interface ISQLJoin
+    {
+    }
+}
