@@ -227,7 +227,6 @@ namespace DBMapper
                 default: throw new ArgumentException("sql type error");
             }
 
-            _DbCommand.CommandType = System.Data.CommandType.Text;
             if (_DbConnection.State == System.Data.ConnectionState.Broken)
                 _DbConnection.Close();
             if (_DbConnection.State == System.Data.ConnectionState.Closed)
@@ -533,8 +532,8 @@ namespace DBMapper
                         if (dataTable.Columns.Contains(columnName))
                         {
                             // A DataRow returns DBNull.Value, not null, for a database null, so
-                            // this check lets DBNull through to the setter.
-                            if (r[columnName] != null)
+                            // both are skipped.
+                            if (r[columnName] != null && r[columnName] != DBNull.Value)
                                 EmitHelper.EmitSetter(dbProperty.Setter, dbProperty.Property, item, r[columnName]);
                         }
                     }

@@ -38,7 +38,7 @@ namespace DBMapper
             get
             {
                 // Only one reader row is read into a name-to-value map; properties without a
-                // matching column, or with a null value, keep their defaults.
+                // matching column, or with a null or DBNull value, keep their defaults.
                 Dictionary<string, object> result = ((_IDbExecute)this.dbMapper).ExecuteReader(this.dbSQL);
 
                 Type t = typeof(T);
@@ -51,7 +51,7 @@ namespace DBMapper
                 {
                     if (result.ContainsKey(ap.Property.Name))
                     {
-                        if (result[ap.Property.Name] != null)
+                        if (result[ap.Property.Name] != null && result[ap.Property.Name] != DBNull.Value)
                             EmitHelper.EmitSetter(ap.Setter, ap.Property, obj, result[ap.Property.Name]);
                     }
                 }

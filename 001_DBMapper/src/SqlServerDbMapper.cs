@@ -27,10 +27,9 @@ namespace DBMapper
             typeMap[typeof(UInt32)] = SqlDbType.Int;
             typeMap[typeof(Int64)] = SqlDbType.BigInt;
             typeMap[typeof(UInt64)] = SqlDbType.BigInt;
-            // Single is mapped to Float and Double to Real, so the two are swapped compared with
-            // their usual SQL Server sizes and values may lose or gain precision.
-            typeMap[typeof(Single)] = SqlDbType.Float;//float
-            typeMap[typeof(Double)] = SqlDbType.Real;
+            // SQL Server's real is the 4-byte type and float the 8-byte one.
+            typeMap[typeof(Single)] = SqlDbType.Real;
+            typeMap[typeof(Double)] = SqlDbType.Float;//float
             typeMap[typeof(Decimal)] = SqlDbType.Decimal;
             typeMap[typeof(Boolean)] = SqlDbType.Bit;
             typeMap[typeof(String)] = SqlDbType.VarChar;
@@ -47,8 +46,8 @@ namespace DBMapper
             typeMap[typeof(UInt32?)] = SqlDbType.Int;
             typeMap[typeof(Int64?)] = SqlDbType.BigInt;
             typeMap[typeof(UInt64?)] = SqlDbType.BigInt;
-            typeMap[typeof(Single?)] = SqlDbType.Float;//float
-            typeMap[typeof(Double?)] = SqlDbType.Real;
+            typeMap[typeof(Single?)] = SqlDbType.Real;
+            typeMap[typeof(Double?)] = SqlDbType.Float;//float
             typeMap[typeof(Decimal?)] = SqlDbType.Decimal;
             typeMap[typeof(Boolean?)] = SqlDbType.Bit;
             typeMap[typeof(Char?)] = SqlDbType.TinyInt;
@@ -295,10 +294,9 @@ namespace DBMapper
         public void Action(string sql, IDbDynParameters parameters)
         {
             SqlServerDynParameters tmpParameters = parameters as SqlServerDynParameters;
-            // The queued text is this upper-cased, left-trimmed copy, not the caller's original
-            // sql, so every statement sent through this overload is upper-cased, including string
-            // literals in it.
-            String sqlstr = sql.TrimStart(' ').ToUpper();
+            // The upper-cased copy is only tested; the left-trimmed original is queued.
+            String tsql = sql.TrimStart(' ');
+            String sqlstr = tsql.ToUpper();
             // StoreProc is also the result for text that starts with neither "@" nor INSERT,
             // UPDATE or DELETE, so a SELECT is queued as a stored procedure.
             SQLType type = SQLType.StoreProc;
@@ -310,10 +308,10 @@ namespace DBMapper
             // reach the command.
             tmpParameters.Values.CopyTo(sqlp, 0);
             // A leading "@" marks a stored procedure name. The marker is stripped, so "@GetUser"
-            // is queued as "GETUSER" with type StoreProc.
+            // is queued as "GetUser" with type StoreProc.
             if (sqlstr.StartsWith("@"))
             {
-                sqlstr = sqlstr.Substring(1, sqlstr.Length - 1);
+                tsql = tsql.Substring(1, tsql.Length - 1);
                 type = SQLType.StoreProc;
             }
             else
@@ -334,7 +332,7 @@ namespace DBMapper
                     type = SQLType.Delete;
                 }
             }
-            dbSQLs.Add(new SqlServerSQLEntity(sqlstr, type, sqlp));
+            dbSQLs.Add(new SqlServerSQLEntity(tsql, type, sqlp));
         }
 
         public void Insert<T>(T entity)

@@ -67,10 +67,10 @@ namespace DBMapper
 
                 foreach (PropertyProxy prop in typeProx.DicPropertys.Values)
                 {
-                    // Only columns whose names match a property and whose values are non-null are
-                    // set; other properties keep their defaults.
+                    // Only columns whose names match a property and whose values are neither null nor
+                    // DBNull are set; other properties keep their defaults.
                     if (dicRes.ContainsKey(prop.Property.Name))
-                        if (dicRes[prop.Property.Name] != null)
+                        if (dicRes[prop.Property.Name] != null && dicRes[prop.Property.Name] != DBNull.Value)
                             EmitHelper.EmitSetter(prop.Setter, prop.Property, aEntity, dicRes[prop.Property.Name]);
                 }
 
@@ -209,9 +209,8 @@ namespace DBMapper
             SqlParameter[] parameterBuilder = new SqlParameter[dbSQL.Parameters.Count];
             dbSQL.Parameters.CopyTo(parameterBuilder, 0);
 
-            // TOP takes rows from the inner query; the sort field and order are passed to Format
-            // but the text uses only the first two arguments.
-            SqlServerSQLEntity aSQL = new SqlServerSQLEntity(string.Format("SELECT TOP {1} * FROM ({0}) TABLE_3", dbSQL.SQL, count, _SortField, _SortOrder), SQLType.Select, parameterBuilder);
+            // TOP takes the first rows of the inner query in the sort field's order.
+            SqlServerSQLEntity aSQL = new SqlServerSQLEntity(string.Format("SELECT TOP {1} * FROM ({0}) TABLE_3 ORDER BY {2} {3}", dbSQL.SQL, count, _SortField, _SortOrder), SQLType.Select, parameterBuilder);
             SqlServerDbQuery<T> aApply = lstInlineTypes == null ? new SqlServerDbQuery<T>(db, aSQL) : new SqlServerDbQuery<T>(db, aSQL, lstInlineTypes.ToArray());
             aApply._SortField = _SortField;
             aApply._SortOrder = _SortOrder;

@@ -46,7 +46,7 @@ namespace DBMapper
                 dbParam.Size = size;
             dbParam.Value = value;
 
-            this.Add(name, dbParam);
+            base.Add(name, dbParam);
         }
     }
 }
