@@ -122,7 +122,10 @@ public class SqlServerTests
         Assert.Equal("2,3", Codes(query.ToList<Item>()));
         Assert.Throws<InvalidCastException>(() => query.ToList<SqlServerTests>());
         Assert.Equal("2,3", Codes(query));
-        Assert.Equal("n2,n3", string.Join(",", ((IEnumerable)query).Cast<DataRow>().Select(r => r["NAME"])));
+        string names = "";
+        foreach (DataRow r in (IEnumerable)query)
+            names += r["NAME"] + ",";
+        Assert.Equal("n2,n3,", names);
         IEnumerator<Item> items = query.GetEnumerator<Item>();
         Assert.True(items.MoveNext());
         Assert.Equal(2.5, items.Current.PRICE);
