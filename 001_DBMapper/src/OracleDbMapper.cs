@@ -222,7 +222,7 @@ namespace DBMapper
         /// 安装每个参数生成命令模板,并绑定实体值
         /// </summary>
         /// <param name="sql">需要参数化的SQL语句</param>
-        /// <param name="type">SQL类型:insert/update/delete/select/procedure</param>
+        /// <param name="type">只选择参数的绑定方式,语句总是Select</param>
         /// <param name="entitys">包含类型和实体对象集合</param>
         /// <returns>SQLEntity实体</returns>
         OracleSQLEntity DefineCommandSQL(string sql, SQLType type, params KeyValuePair<Type, Object>[] entitys)
