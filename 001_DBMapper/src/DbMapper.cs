@@ -397,6 +397,7 @@ namespace DBMapper
                             rDic.Add(columnName, reader.GetValue(i));
                         }
                     }
+                    dbSQLs.Clear();
                     return rDic;
                 }
                 reader.Close();

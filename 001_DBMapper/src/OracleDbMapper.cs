@@ -276,7 +276,7 @@ namespace DBMapper
 
         public void Action<T>(string sql, T entity)
         {
-            // Defaults to Insert, so SQL that starts with none of the three keywords, such as
+            // Defaults to Insert, so SQL that starts with none of the four keywords, such as
             // MERGE or a leading comment, is classified as Insert.
             SQLType type = SQLType.Insert;
 
@@ -294,6 +294,10 @@ namespace DBMapper
             else if (tsql.StartsWith("DELETE"))
             {
                 type = SQLType.Delete;
+            }
+            else if (tsql.StartsWith("SELECT"))
+            {
+                type = SQLType.Select;
             }
 
             dbSQLs.Add(DefineCommandSQL(sql, entity, type));
@@ -317,8 +321,8 @@ namespace DBMapper
             par.Values.CopyTo(dbParams, 0);
 
             // A leading "@" marks a stored procedure call. The marker is stripped and the rest is
-            // taken as the procedure name. Text that starts with none of "@", INSERT, UPDATE or
-            // DELETE also stays StoreProc.
+            // taken as the procedure name. Text that starts with none of "@", INSERT, UPDATE,
+            // DELETE or SELECT also stays StoreProc.
             if (upperSql.StartsWith("@"))
             {
                 tSql = tSql.Substring(1, tSql.Length - 1);
@@ -337,6 +341,10 @@ namespace DBMapper
                 else if (upperSql.StartsWith("DELETE"))
                 {
                     type = SQLType.Delete;
+                }
+                else if (upperSql.StartsWith("SELECT"))
+                {
+                    type = SQLType.Select;
                 }
             }
 

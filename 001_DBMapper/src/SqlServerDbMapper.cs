@@ -270,7 +270,7 @@ namespace DBMapper
 
         public void Action<T>(string sql, T entity)
         {
-            // Text that starts with none of the three keywords keeps Insert as its type.
+            // Text that starts with none of the four keywords keeps Insert as its type.
             SQLType type = SQLType.Insert;
             // Only spaces are trimmed, so a statement that starts with a tab or a newline is not
             // recognised and falls back to Insert.
@@ -287,6 +287,10 @@ namespace DBMapper
             {
                 type = SQLType.Delete;
             }
+            else if (sqlstr.StartsWith("SELECT"))
+            {
+                type = SQLType.Select;
+            }
             // Queued only; nothing is executed until the queued list is run.
             dbSQLs.Add(DefineCommandSQL<T>(sql, entity, type));
         }
@@ -298,7 +302,7 @@ namespace DBMapper
             String tsql = sql.TrimStart(' ');
             String sqlstr = tsql.ToUpper();
             // StoreProc is also the result for text that starts with neither "@" nor INSERT,
-            // UPDATE or DELETE, so a SELECT is queued as a stored procedure.
+            // UPDATE, DELETE or SELECT.
             SQLType type = SQLType.StoreProc;
             // This overload only accepts SqlServerDynParameters; any other IDbDynParameters
             // implementation is rejected before anything is queued.
@@ -330,6 +334,11 @@ namespace DBMapper
                 else if (sqlstr.StartsWith("DELETE"))
                 {
                     type = SQLType.Delete;
+                }
+                //select语句
+                else if (sqlstr.StartsWith("SELECT"))
+                {
+                    type = SQLType.Select;
                 }
             }
             dbSQLs.Add(new SqlServerSQLEntity(tsql, type, sqlp));

@@ -128,6 +128,29 @@ public class OracleTests
     }
 
     [Fact]
+    public void ActionQueuesASelectForTheReadCalls()
+    {
+        string db = NewDb();
+        Db.Exec(db, "insert into PERSON (JLBH, NAME, AGE) values (1, 'a', 10); insert into PERSON (JLBH, NAME, AGE) values (2, 'b', 20);");
+        IDbMapper mapper = Db.Oracle(db);
+        mapper.Action("select NAME from PERSON where AGE>:AGE", new Person { AGE = 15 });
+        DataTable table = mapper.ExecuteQuery();
+        Assert.Equal("b", Assert.Single(table.Rows.Cast<DataRow>())["NAME"]);
+        mapper.Action("select count(*) from PERSON where AGE>:AGE", new Person { AGE = 5 });
+        Assert.Equal(2, Convert.ToInt32(mapper.ExecuteScalar()));
+        IDbDynParameters first = new OracleDynParameters();
+        first.Add("JLBH", 1);
+        mapper.Action("select NAME from PERSON where JLBH=:JLBH", first);
+        Assert.Equal("a", mapper.ExecuteReader()["NAME"]);
+        IDbDynParameters second = new OracleDynParameters();
+        second.Add("JLBH", 2);
+        mapper.Action("select NAME from PERSON where JLBH=:JLBH", second);
+        Assert.Equal("b", mapper.ExecuteReader()["NAME"]);
+        mapper.Action("delete from PERSON where JLBH=:JLBH", second);
+        Assert.Equal(1, mapper.Execute());
+    }
+
+    [Fact]
     public void QueryMapsTableColumnsOntoTheirTypes()
     {
         string db = NewDb();

@@ -112,6 +112,27 @@ public class SqlServerTests
     }
 
     [Fact]
+    public void ActionQueuesASelectForTheReadCalls()
+    {
+        IDbMapper mapper = Db.SqlServer(NewDb(2));
+        mapper.Action("select CODE from ITEM where PRICE>@PRICE", new Item { PRICE = 2 });
+        DataTable table = mapper.ExecuteQuery();
+        Assert.Equal("2", Assert.Single(table.Rows.Cast<DataRow>())["CODE"]);
+        mapper.Action("select count(*) from ITEM where PRICE>@PRICE", new Item { PRICE = 1 });
+        Assert.Equal(2, Convert.ToInt32(mapper.ExecuteScalar()));
+        IDbDynParameters first = new SqlServerDynParameters();
+        first.Add("CODE", "1");
+        mapper.Action("select NAME from ITEM where CODE=@CODE", first);
+        Assert.Equal("n1", mapper.ExecuteReader()["NAME"]);
+        IDbDynParameters second = new SqlServerDynParameters();
+        second.Add("CODE", "2");
+        mapper.Action("select NAME from ITEM where CODE=@CODE", second);
+        Assert.Equal("n2", mapper.ExecuteReader()["NAME"]);
+        mapper.Action("delete from ITEM where CODE=@CODE", second);
+        Assert.Equal(1, mapper.Execute());
+    }
+
+    [Fact]
     public void QueryReadsTheRowsInEveryForm()
     {
         IDbMapper mapper = Db.SqlServer(NewDb(3));
