@@ -33,21 +33,20 @@ namespace DBMapper
             {
                 rDbMapper = new SqlServerDbMapper();
                 rDbMapper.Connection(dbLink);
-                // These fields are static, so creating one SQL Server mapper switches the
-                // parameter prefix from ':' to '@' for every mapper in the process from then on,
-                // Oracle mappers included.
-                SPLIT_SQL_PARAMS_IDENTY = new char[] { '@' };
-                CHAR_SQL_PARAMS_IDENTY = '@';
             }
             return (IDbMapper)rDbMapper;
         }
         /// <summary>
-        /// Not readonly, because CreateDbMapper rewrites it for SQL Server; the table separator
-        /// below stays fixed.
+        /// Oracle's parameter marker; SqlBuilder splits SQL Server statements on the '@' one below.
         /// </summary>
-        internal static char[] SPLIT_SQL_PARAMS_IDENTY = new char[] { ':' };
+        internal static readonly char[] SPLIT_SQL_PARAMS_IDENTY = new char[] { ':' };
+        internal static readonly char[] SPLIT_SQLSERVER_PARAMS_IDENTY = new char[] { '@' };
         internal static readonly char[] SPLIT_TABLE_PARAM_IDENTY = new char[] { '#' };
-        internal static char CHAR_SQL_PARAMS_IDENTY = ':';
+        /// <summary>
+        /// A parameter name ends at the first of these.
+        /// </summary>
+        internal static readonly char[] SPLIT_SQL_PARAMS_END = new char[] { ' ', ',', ')', '\r', '\n', '\t' };
+        internal static readonly char CHAR_SQL_PARAMS_IDENTY = ':';
         internal static readonly char CHAR_TABLE_PARAM_IDENTY = '#';
         /// <summary>
         /// oracle的访问名称
@@ -150,7 +149,7 @@ namespace DBMapper
                     trans = _DbConnection.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
                     _DbCommand.Transaction = trans;
                 }
-                foreach (ISQLEntity aSQL in dbSQLs)
+                foreach (ISQLEntity aSQL in dbSQLs.ToArray())
                 {
                     // Only Insert, Update and Delete entries run here; Select and StoreProc
                     // entries are skipped and then dropped when the queue is cleared.
@@ -163,10 +162,14 @@ namespace DBMapper
                         foreach (DbParameter para in aSQL.Parameters)
                             _DbCommand.Parameters.Add(para);
                         iRowsAffected += _DbCommand.ExecuteNonQuery();
+                        // Without a transaction a write stands once it has run, so it leaves the
+                        // queue.
+                        if (trans == null)
+                            dbSQLs.Remove(aSQL);
                     }
                 }
-                // The queue is cleared only after every statement has run, so when one throws, the
-                // queued entries remain and are tried again by the next call.
+                // When one throws, the entries not yet run (all of them, in a transaction) remain
+                // and are tried again by the next call.
                 dbSQLs.Clear();
                 if (trans != null)
                     trans.Commit();
@@ -193,11 +196,12 @@ namespace DBMapper
         public virtual int Execute()
         {
             int count = 0;
-            // Each entry runs on its own connection with no transaction, so when one throws, the
-            // writes before it remain and the queue is not cleared.
-            foreach (ISQLEntity aSQL in dbSQLs)
+            // Each entry runs on its own connection with no transaction and leaves the queue once
+            // run, so when one throws, it and those after it remain.
+            foreach (ISQLEntity aSQL in dbSQLs.ToArray())
             {
                 count += Execute(aSQL);
+                dbSQLs.Remove(aSQL);
             }
             dbSQLs.Clear();
             return count;
@@ -251,8 +255,8 @@ namespace DBMapper
         /// <returns>返回数据集</returns>
         public virtual System.Data.DataTable ExecuteQuery()
         {
-            // Only the first queued statement runs, yet the whole queue is cleared afterwards; an
-            // empty queue gives null.
+            // Only the first queued statement runs, and only it leaves the queue; an empty queue
+            // gives null.
             if (dbSQLs.Count > 0)
             {
                 return ExecuteQuery(dbSQLs[0]);
@@ -289,7 +293,7 @@ namespace DBMapper
                     _DbCommand.Parameters.Add(para);
                 System.Data.DataTable dt = new System.Data.DataTable();
                 _DbDataAdapter.Fill(dt);
-                dbSQLs.Clear();
+                dbSQLs.Remove(aSQL);
                 return dt;
             }
             finally
@@ -332,7 +336,7 @@ namespace DBMapper
                 foreach (DbParameter para in aSQL.Parameters)
                     _DbCommand.Parameters.Add(para);
                 var rObj = _DbCommand.ExecuteScalar();
-                dbSQLs.Clear();
+                dbSQLs.Remove(aSQL);
                 return rObj;
             }
             finally
@@ -397,11 +401,11 @@ namespace DBMapper
                             rDic.Add(columnName, reader.GetValue(i));
                         }
                     }
-                    dbSQLs.Clear();
+                    dbSQLs.Remove(aSQL);
                     return rDic;
                 }
                 reader.Close();
-                dbSQLs.Clear();
+                dbSQLs.Remove(aSQL);
             }
             finally
             {
@@ -426,11 +430,10 @@ namespace DBMapper
                     if ((sql.SqlType == SQLType.Insert) || (sql.SqlType == SQLType.Update) || (sql.SqlType == SQLType.Delete))
                     {
                         iCount++;
-                        // With three or more queued writes the method returns and none of them
-                        // run; only one or two are run here.
+                        // Three or more queued writes run together in one transaction.
                         if (iCount > 2)
                         {
-                            return;
+                            break;
                         }
                     }
                 }
@@ -438,6 +441,9 @@ namespace DBMapper
             }
             catch
             { }
+            _DbDataAdapter?.Dispose();
+            _DbCommand?.Dispose();
+            _DbConnection?.Dispose();
         }
         /// <summary>
         /// These explicit implementations give the query classes access to single-statement
@@ -501,8 +507,6 @@ namespace DBMapper
         /// <returns>返回泛型列表</returns>
         protected List<T> ToListCommon<T>() where T : new()
         {
-            // This goes through the mapper, so it clears the mapper's whole queue as well, not
-            // just this statement.
             System.Data.DataTable dataTable = ((_IDbExecute)dbMapper).ExecuteQuery(dbSQL);
             if (dataTable != null)
             {

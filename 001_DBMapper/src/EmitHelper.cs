@@ -285,11 +285,12 @@ namespace DBMapper
             //加载参数
             for (int i = 0; i < paramCount; i++)
             {
-                // Each element is loaded as an object reference without unboxing, so only methods
-                // whose parameters are reference types receive correctly typed arguments.
+                // Each element is loaded as an object reference and unboxed to the parameter's
+                // type when that is a value type.
                 generator.Emit(OpCodes.Ldarg_1);
                 generator.Emit(OpCodes.Ldc_I4, i);
                 generator.Emit(OpCodes.Ldelem_Ref);
+                UnBoxing(methodInfo.GetParameters()[i].ParameterType, generator);
             }
 
             //调用方法
@@ -337,11 +338,12 @@ namespace DBMapper
                 }
             }
             // DynamicMethod takes null for no parameters, so an empty array is turned into null.
+            // The result is returned boxed as object, so the delegate type returns object.
             DynamicMethod dm = new DynamicMethod(
                 string.Format("EMIT_METHODINVOKE_{0}", Interlocked.Increment(ref nThunkNumber)),
                 METHODATTR,
                 CallingConventions.Standard,
-                returnType == null ? typeof(void) : returnType,
+                typeof(object),
                 paramTypes.Length == 0 ? null : paramTypes,
                 type, true);
 
@@ -370,7 +372,10 @@ namespace DBMapper
             //调用方法
             generator.Emit(OpCodes.Call, methodInfo);
             //对返回值进行装箱操作
-            Boxing(methodInfo.ReturnType, generator);
+            if (methodInfo.ReturnType == typeof(void))
+                generator.Emit(OpCodes.Ldnull);
+            else
+                Boxing(methodInfo.ReturnType, generator);
             generator.Emit(OpCodes.Ret);
             return dm.CreateDelegate(delegateType);
         }
@@ -403,7 +408,7 @@ namespace DBMapper
         {
             // A new dynamic method is generated on every call; the overload taking a handler
             // reuses a cached one.
-            var handler = EmitHelper.CreateSetterHandler(Property.PropertyType, Property);
+            var handler = EmitHelper.CreateSetterHandler(Property.DeclaringType, Property);
             // Numeric values are converted to the property's exact type before the setter's
             // Unbox_Any; null becomes zero, false, Guid.Empty or DateTime.MinValue instead of
             // throwing.
@@ -461,7 +466,10 @@ namespace DBMapper
                     handler(Instance, Value);
                     break;
                 default:
-                    handler(Instance, Value);
+                    // A nullable property other than an enum takes the value converted to its
+                    // underlying type, as a database number may come as another numeric type.
+                    Type underlying = Nullable.GetUnderlyingType(Property.PropertyType);
+                    handler(Instance, underlying != null && !underlying.IsEnum && Value != null ? Convert.ChangeType(Value, underlying) : Value);
                     break;
             }
         }
@@ -524,9 +532,11 @@ namespace DBMapper
                     val = (Value ?? "").ToString();
                     break;
                 default:
-                    // Other types, including nullable and enum properties, are passed through
-                    // unconverted and must already match the property type.
-                    val = Value;
+                    // A nullable property other than an enum takes the value converted to its
+                    // underlying type; other types, enums included, are passed through unconverted
+                    // and must already match the property type.
+                    Type underlying = Nullable.GetUnderlyingType(Property.PropertyType);
+                    val = underlying != null && !underlying.IsEnum && Value != null ? Convert.ChangeType(Value, underlying) : Value;
                     break;
             }
             handler(Instance, val);

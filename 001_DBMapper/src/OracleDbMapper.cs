@@ -175,9 +175,8 @@ namespace DBMapper
             // property name, so the property name must be a valid Oracle bind name.
             parm.ParameterName = property.Property.Name;
             parm.Direction = ParameterDirection.Input;
-            // The raw getter value is bound as is. A null is passed unchanged and no DBNull
-            // conversion is done here.
-            parm.Value = (object)value;
+            // A null is bound as DBNull, a database null; a null value would leave it unset.
+            parm.Value = (object)value ?? DBNull.Value;
             parm.OracleType = typeMap[property.Property.PropertyType];
 
             return parm;
@@ -214,7 +213,7 @@ namespace DBMapper
             param.ParameterName = name;
             param.Direction = ParameterDirection.Input;
             param.OracleType = typeMap[aProperty.Property.PropertyType];
-            param.Value = aProperty.Getter(entity);
+            param.Value = aProperty.Getter(entity) ?? DBNull.Value;
             return param;
         }
 
@@ -249,7 +248,7 @@ namespace DBMapper
             param.ParameterName = name;
             param.Direction = direct;
             param.OracleType = typeMap[aProperty.Property.PropertyType];
-            param.Value = aProperty.Getter(value);
+            param.Value = aProperty.Getter(value) ?? DBNull.Value;
             return param;
         }
 

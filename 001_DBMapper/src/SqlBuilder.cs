@@ -155,11 +155,11 @@ namespace DBMapper
             Type clsEntity = typeof(T);
             TypeProxy proxy = TypeProxy.Type2Proxy(clsEntity);
             // Splitting on the parameter marker leaves each piece starting with the parameter
-            // name, ended by the first space.
-            string[] sps = sql.Split(DbMapper.SPLIT_SQL_PARAMS_IDENTY, StringSplitOptions.RemoveEmptyEntries);
+            // name, ended by the first space, comma, closing parenthesis or line break.
+            string[] sps = sql.Split(aEntity is SqlServerSQLEntity ? DbMapper.SPLIT_SQLSERVER_PARAMS_IDENTY : DbMapper.SPLIT_SQL_PARAMS_IDENTY, StringSplitOptions.RemoveEmptyEntries);
             foreach (var sp in sps)
             {
-                string t = sp.Split(' ')[0];
+                string t = sp.Split(DbMapper.SPLIT_SQL_PARAMS_END)[0];
                 if (!string.IsNullOrEmpty(t))
                 {
                     PropertyProxy property;
@@ -177,7 +177,7 @@ namespace DBMapper
         /// </summary>
         public static void DefineCommandSQL(ISQLEntity aEntity, AddOneDbParameterHandler3 fnAddOneDbParameter, string sql, SQLType type, params KeyValuePair<Type, Object>[] entitys)
         {            
-            string[] sps = sql.Split(DbMapper.SPLIT_SQL_PARAMS_IDENTY, StringSplitOptions.RemoveEmptyEntries);
+            string[] sps = sql.Split(aEntity is SqlServerSQLEntity ? DbMapper.SPLIT_SQLSERVER_PARAMS_IDENTY : DbMapper.SPLIT_SQL_PARAMS_IDENTY, StringSplitOptions.RemoveEmptyEntries);
             //参数实例
             Dictionary<Type, object> dicEntitys = new Dictionary<Type, object>();
             foreach (var entity in entitys)
@@ -228,7 +228,7 @@ namespace DBMapper
             for (int i = 1, j = sps.Length; i < j; i++)
             {
                 string sp = sps[i];
-                string p = sp.Split(' ')[0];
+                string p = sp.Split(DbMapper.SPLIT_SQL_PARAMS_END)[0];
                 if (!string.IsNullOrEmpty(p))
                 {
                     PropertyProxy aProperty;

@@ -33,8 +33,8 @@ namespace DBMapper
             typeMap[typeof(Decimal)] = SqlDbType.Decimal;
             typeMap[typeof(Boolean)] = SqlDbType.Bit;
             typeMap[typeof(String)] = SqlDbType.VarChar;
-            // Char is stored as a TinyInt, so characters above 255 do not fit.
-            typeMap[typeof(Char)] = SqlDbType.TinyInt;
+            // Char is stored as its code in an Int, which holds every char.
+            typeMap[typeof(Char)] = SqlDbType.Int;
             typeMap[typeof(Guid)] = SqlDbType.UniqueIdentifier;
             typeMap[typeof(DateTime)] = SqlDbType.DateTime;
             typeMap[typeof(Byte[])] = SqlDbType.Binary;
@@ -50,7 +50,7 @@ namespace DBMapper
             typeMap[typeof(Double?)] = SqlDbType.Float;//float
             typeMap[typeof(Decimal?)] = SqlDbType.Decimal;
             typeMap[typeof(Boolean?)] = SqlDbType.Bit;
-            typeMap[typeof(Char?)] = SqlDbType.TinyInt;
+            typeMap[typeof(Char?)] = SqlDbType.Int;
             typeMap[typeof(Guid?)] = SqlDbType.UniqueIdentifier;
             typeMap[typeof(DateTime?)] = SqlDbType.DateTime;
             typeMap[typeof(Object)] = SqlDbType.Variant;
@@ -130,8 +130,8 @@ namespace DBMapper
             svalue.ParameterName = property.Property.Name;
             svalue.Direction = ParameterDirection.Input;
             // The value is read from the entity itself; the oValue argument is not used for the
-            // parameter.
-            svalue.SqlValue = value;
+            // parameter. A null goes as DBNull, since a null value leaves the parameter unset.
+            svalue.SqlValue = value ?? DBNull.Value;
             // Throws KeyNotFoundException for any property type not registered in typeMap, for
             // example an enum or DateTimeOffset, so a new column type must be added to the static
             // constructor first.
@@ -170,7 +170,7 @@ namespace DBMapper
             sp.ParameterName = name;
             sp.Direction = direct;
             sp.SqlDbType = typeMap[aProperty.Property.PropertyType];
-            sp.SqlValue = aProperty.Getter(value);
+            sp.SqlValue = aProperty.Getter(value) ?? DBNull.Value;
             return sp;
         }
 
@@ -183,7 +183,7 @@ namespace DBMapper
             sp.ParameterName = name;
             sp.Direction = ParameterDirection.Input;
             sp.SqlDbType = typeMap[aProperty.Property.PropertyType];
-            sp.SqlValue = aProperty.Getter(entity);
+            sp.SqlValue = aProperty.Getter(entity) ?? DBNull.Value;
             return sp;
         }
 

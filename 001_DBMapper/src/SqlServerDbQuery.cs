@@ -123,6 +123,7 @@ namespace DBMapper
             get
             {
                 SqlServerDbMapper db = (SqlServerDbMapper)dbMapper;
+                dbSQL = _UnsortedSQL ?? dbSQL;
 
                 // Parameters are copied into a new array so the wrapping statement binds the same
                 // values as the inner query.
@@ -150,17 +151,24 @@ namespace DBMapper
         }
         
         /// <summary>
-        /// Replaces dbSQL with a sorted wrapper, so each call nests the query one level deeper;
-        /// calling it twice wraps twice.
+        /// dbSQL as it was before SortedInject first wrapped it.
+        /// </summary>
+        private ISQLEntity _UnsortedSQL = null;
+
+        /// <summary>
+        /// Replaces dbSQL with a sorted wrapper of the unsorted statement, so calling it twice
+        /// still wraps once; Count, Skip, Take and OrderBy put the unsorted one back first, as
+        /// SQL Server refuses an ORDER BY in a subquery.
         /// </summary>
         protected void SortedInject()
         {
             if (!string.IsNullOrEmpty(_SortField))
             {
-                SqlParameter[] parameterBuilder = new SqlParameter[dbSQL.Parameters.Count];
-                dbSQL.Parameters.CopyTo(parameterBuilder, 0);
+                _UnsortedSQL = _UnsortedSQL ?? dbSQL;
+                SqlParameter[] parameterBuilder = new SqlParameter[_UnsortedSQL.Parameters.Count];
+                _UnsortedSQL.Parameters.CopyTo(parameterBuilder, 0);
 
-                dbSQL = new SqlServerSQLEntity(string.Format("SELECT * from ({0}) TABLE_FIRST_1 order by {1} {2}", dbSQL.SQL, _SortField, _SortOrder), SQLType.Select, parameterBuilder);
+                dbSQL = new SqlServerSQLEntity(string.Format("SELECT * from ({0}) TABLE_FIRST_1 order by {1} {2}", _UnsortedSQL.SQL, _SortField, _SortOrder), SQLType.Select, parameterBuilder);
             }
         }
 
@@ -188,6 +196,7 @@ namespace DBMapper
                 throw new ApplicationException("need set order filed");
 
             SqlServerDbMapper db = (SqlServerDbMapper)dbMapper;
+            dbSQL = _UnsortedSQL ?? dbSQL;
 
             SqlParameter[] parameterBuilder = new SqlParameter[dbSQL.Parameters.Count];
             dbSQL.Parameters.CopyTo(parameterBuilder, 0);
@@ -205,6 +214,7 @@ namespace DBMapper
             if (string.IsNullOrEmpty(_SortField))
                 throw new ApplicationException("need set order filed");
             SqlServerDbMapper db = (SqlServerDbMapper)dbMapper;
+            dbSQL = _UnsortedSQL ?? dbSQL;
 
             SqlParameter[] parameterBuilder = new SqlParameter[dbSQL.Parameters.Count];
             dbSQL.Parameters.CopyTo(parameterBuilder, 0);
@@ -228,6 +238,7 @@ namespace DBMapper
                 throw new ArgumentException("invalid order field", "name");
 
             SqlServerDbMapper db = (SqlServerDbMapper)dbMapper;
+            dbSQL = _UnsortedSQL ?? dbSQL;
             
             SqlParameter[] parameterBuilder = new SqlParameter[dbSQL.Parameters.Count];
             dbSQL.Parameters.CopyTo(parameterBuilder, 0);

@@ -90,7 +90,8 @@ namespace DbServer
 
     public class DbServerCommand : DbCommand
     {
-        // A string literal stays as it is; a :name or @name marker is bound; an identifier
+        // A string literal stays as it is; a :name or @name marker is bound (a null value leaves
+        // it unbound, as real clients do; DBNull is a database null); an identifier
         // holding # is quoted; ROWNUM is numbered by SQLite's window function.
         private static readonly Regex Token = new Regex(@"'(?:[^']|'')*'|""[^""]*""|[:@]([A-Za-z_][\w#$]*)|\b[A-Za-z_][\w$]*#[\w#$]*|\bROWNUM\b", RegexOptions.IgnoreCase);
         private static readonly Regex Top = new Regex(@"\bSELECT\s+TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
@@ -171,10 +172,10 @@ namespace DbServer
                 {
                     string name = t.Groups[1].Value;
                     DbParameter p = _Parameters.Items.FirstOrDefault(x => x.ParameterName.TrimStart(':', '@') == name);
-                    if (p == null)
+                    if (p == null || p.Value == null)
                         throw new InvalidOperationException("no value is bound to " + t.Value);
                     string sqliteName = "@p" + cmd.Parameters.Count;
-                    cmd.Parameters.AddWithValue(sqliteName, p.Value ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue(sqliteName, p.Value);
                     return sqliteName;
                 }
                 if (t.Value.Contains('#'))

@@ -9,6 +9,16 @@ using DBMapper;
 using DbMapperTest;
 using Xunit;
 
+public class NullableAge : IDbTableNaming
+{
+    public int? AGE { get; set; }
+
+    string IDbTableNaming.DBTableName
+    {
+        get { return "PERSON"; }
+    }
+}
+
 public class OracleTests
 {
     private static string NewDb()
@@ -51,6 +61,9 @@ public class OracleTests
     {
         Assert.IsType<OracleDbMapper>(Db.Oracle(NewDb()));
         Assert.Null(DbMapper.CreateDbMapper("Other.Provider", "Data Source=x"));
+        // a SQL Server mapper leaves Oracle's :markers as they are
+        Db.SqlServer(NewDb());
+        Assert.Equal(0, Db.Oracle(NewDb()).Query<Person>("select * from PERSON where JLBH=:JLBH", new Person { JLBH = 1 }).Count);
     }
 
     [Fact]
@@ -97,6 +110,18 @@ public class OracleTests
         mapper.Insert(new Course { JLBH = 1, NAME = "d" });
         Assert.ThrowsAny<Exception>(() => mapper.Execute(true));
         Assert.Equal("a,b", Db.Exec(db, "select group_concat(NAME) from (select * from COURSE order by JLBH)"));
+        // without a transaction, a write that ran before the failing one is not run again
+        IDbMapper first = Db.Oracle(db), second = Db.Oracle(db);
+        foreach (IDbMapper m in new[] { first, second })
+        {
+            m.Insert(new PersonCourse { PERSON_ID = 1, COUR_ID = 1 });
+            m.Insert(new Course { JLBH = 1, NAME = "d" });
+        }
+        Assert.ThrowsAny<Exception>(() => first.Execute(false));
+        Assert.ThrowsAny<Exception>(() => first.Execute(false));
+        Assert.ThrowsAny<Exception>(() => second.Execute());
+        Assert.ThrowsAny<Exception>(() => second.Execute());
+        Assert.Equal(2L, Db.Exec(db, "select count(*) from PERSON_COURSE"));
     }
 
     [Fact]
@@ -108,6 +133,11 @@ public class OracleTests
         mapper.Action("update COURSE set NAME=:NAME where JLBH=:JLBH", new Course { JLBH = 1, NAME = "z" });
         Assert.Equal(1, mapper.Execute());
         Assert.Equal("z", Db.Exec(db, "select NAME from COURSE"));
+        mapper.Action("update COURSE set TIME=:TIME where JLBH=:JLBH", new Course { JLBH = 1 });
+        mapper.Action("insert into COURSE (JLBH,NAME) values (:JLBH,:NAME)", new Course { JLBH = 2, NAME = "y" });
+        Assert.Equal(2, mapper.Execute());
+        Assert.Equal(DBNull.Value, Db.Exec(db, "select TIME from COURSE where JLBH=1"));
+        Assert.Equal("y", Db.Exec(db, "select NAME from COURSE where JLBH=2"));
     }
 
     [Fact]
@@ -157,6 +187,8 @@ public class OracleTests
         Db.Exec(db, "insert into PERSON (JLBH, NAME) values (1, 'p'); insert into PERSON (JLBH, NAME) values (2, 'c');"
             + "insert into COURSE values (1, 'c', 't'); insert into PERSON_COURSE values (1, 1); insert into PERSON_COURSE values (2, 1);");
         IDbMapper mapper = Db.Oracle(db);
+        // a queued write outlives the reads below
+        mapper.Insert(new Course { JLBH = 2, NAME = "q" });
         // :COURSE#NAME takes the Course's NAME, not the Person's
         IDbQuery<Person> query = mapper.Query<Person, Course>(@"select P.JLBH PERSON#JLBH, P.NAME PERSON#NAME, C.NAME COURSE#NAME, C.TIME
             from PERSON P, COURSE C, PERSON_COURSE PC where P.JLBH=PC.PERSON_ID and C.JLBH=PC.COUR_ID and P.NAME=:COURSE#NAME", new Person { NAME = "p" }, new Course { NAME = "c" });
@@ -173,17 +205,21 @@ public class OracleTests
         Assert.Equal("c", courses.Current.NAME);
         Assert.Equal("c", query.ToTable().Rows[0]["COURSE#NAME"]);
         Assert.Equal("p", mapper.Query<Person>("select * from PERSON where JLBH=:JLBH", new { JLBH = 1 }).First.NAME);
+        Assert.Equal(1, mapper.Query<Person>("select * from PERSON where JLBH in (:JLBH)", new Person { JLBH = 1 }).Count);
+        Assert.Equal(1, mapper.Execute());
     }
 
     [Fact]
     public void QueryLeavesNullColumnsAsConstructed()
     {
         string db = NewDb();
-        Db.Exec(db, "insert into PERSON (JLBH, NAME) values (1, 'p');");
+        Db.Exec(db, "insert into PERSON (JLBH, NAME) values (1, 'p'); insert into PERSON (JLBH, AGE) values (2, 20);");
         IDbMapper mapper = Db.Oracle(db);
         IDbQuery<Person> query = mapper.Query<Person>("select * from PERSON", null);
         Assert.Equal(0, query.First.AGE);
         Assert.Equal(0, query.ToList()[0].AGE);
+        // a nullable property takes a number of another type
+        Assert.Equal(20, mapper.Query<NullableAge>("select AGE from PERSON where JLBH=2", null).ToList()[0].AGE);
     }
 
     [Fact]
@@ -210,5 +246,11 @@ public class OracleTests
             mapper.Insert(new Course { JLBH = 2, NAME = "b" });
         }
         Assert.Equal(2L, Db.Exec(db, "select count(*) from COURSE"));
+        using (IDbMapper mapper = Db.Oracle(db))
+        {
+            for (int i = 3; i <= 5; i++)
+                mapper.Insert(new Course { JLBH = i, NAME = "c" });
+        }
+        Assert.Equal(5L, Db.Exec(db, "select count(*) from COURSE"));
     }
 }

@@ -93,6 +93,9 @@ public class SqlServerTests
         mapper.Action("update ITEM set PRICE=@PRICE where CODE=@CODE", new Item { CODE = "1", PRICE = 9 });
         Assert.Equal(1, mapper.Execute());
         Assert.Equal(9.0, Db.Exec(db, "select PRICE from ITEM"));
+        mapper.Action("update ITEM set NAME=@NAME where CODE=@CODE", new Item { CODE = "1" });
+        Assert.Equal(1, mapper.Execute());
+        Assert.Equal(DBNull.Value, Db.Exec(db, "select NAME from ITEM"));
     }
 
     [Fact]
