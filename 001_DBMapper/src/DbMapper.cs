@@ -203,7 +203,6 @@ namespace DBMapper
                 count += Execute(aSQL);
                 dbSQLs.Remove(aSQL);
             }
-            dbSQLs.Clear();
             return count;
         }
         /// <summary>

@@ -372,7 +372,7 @@ namespace DBMapper
             //调用方法
             generator.Emit(OpCodes.Call, methodInfo);
             //对返回值进行装箱操作
-            if (methodInfo.ReturnType == typeof(void))
+            if (returnType == typeof(void))
                 generator.Emit(OpCodes.Ldnull);
             else
                 Boxing(methodInfo.ReturnType, generator);
