@@ -1,7 +1,7 @@
 namespace DBMapper
 {
     /// <summary>
-    /// The join arguments that SqlBuilder.AddOneDbParameterHandler4 takes.
+    /// The join arguments that SqlBuilder.AddJoinDbParametersHandler takes.
     /// </summary>
     public interface ISQLJoin
     {

@@ -11,13 +11,13 @@ namespace DBMapper
 {
     public class SqlBuilder
     {
-        public delegate DbParameter AddOneParameterHandler1<T>(SQLType type, PropertyProxy property, Object oValue, StringBuilder fields, StringBuilder parameters, StringBuilder wheres, T entity);
+        public delegate DbParameter AddOneParameterHandler<T>(SQLType type, PropertyProxy property, Object oValue, StringBuilder fields, StringBuilder parameters, StringBuilder wheres, T entity);
 
         /// <summary>
         /// Builds INSERT, UPDATE or DELETE text from the entity's properties; fnAddOneParameter
         /// appends to the field, value and where buffers and returns the parameter.
         /// </summary>
-        public static ISQLEntity DefineCommandSQL<T, TSQLParam>(T entity, SQLType type, AddOneParameterHandler1<T> fnAddOneParameter) where TSQLParam : class
+        public static ISQLEntity DefineCommandSQL<T, TSQLParam>(T entity, SQLType type, AddOneParameterHandler<T> fnAddOneParameter) where TSQLParam : class
         {
             // The table name comes from IDbTableNaming; an entity without it gives null here and
             // fails when the statement text is formatted.
@@ -138,19 +138,19 @@ namespace DBMapper
         /// 支持只通过1参数实现
         /// 但由反射提取参数速度相对较慢
         /// </summary>
-        public delegate DbParameter AddOneDbParameterHandler2<T>(string name, ParameterDirection direct, Type entType, PropertyProxy aProperty, T entity);
+        public delegate DbParameter AddOneDbParameterHandler<T>(string name, ParameterDirection direct, Type entType, PropertyProxy aProperty, T entity);
         /// <summary>
         /// 
         /// 制定此参数为兼容几个不同数据库的复杂SQL语句
         /// 支持实现
         /// 参数直接传值，调用速度较快
         /// </summary>
-        public delegate DbParameter AddOneDbParameterHandler3(string name, ParameterDirection direct, PropertyProxy aProperty, Type aType, Object value);
+        public delegate DbParameter AddOneDbParameterHandler(string name, ParameterDirection direct, PropertyProxy aProperty, Type aType, Object value);
         /// <summary>
         /// A property named after a parameter marker is bound from this one entity; names with no
         /// matching property are ignored.
         /// </summary>
-        public static void DefineCommandSQL<T>(string sql, T entity, SQLType type, ISQLEntity aEntity, AddOneDbParameterHandler2<T> fnAddOneDbParameter)
+        public static void DefineCommandSQL<T>(string sql, T entity, SQLType type, ISQLEntity aEntity, AddOneDbParameterHandler<T> fnAddOneDbParameter)
         {
             Type clsEntity = typeof(T);
             TypeProxy proxy = TypeProxy.Type2Proxy(clsEntity);
@@ -170,12 +170,12 @@ namespace DBMapper
                 }
             }
         }
-        public delegate void AddOneDbParameterHandler4(ISQLJoin args, ISQLEntity aEntity, AddOneDbParameterHandler3 fnAddOneDbParameter);
+        public delegate void AddJoinDbParametersHandler(ISQLJoin args, ISQLEntity aEntity, AddOneDbParameterHandler fnAddOneDbParameter);
         /// <summary>
         /// Binds parameters across several entities; a name may be qualified with a table name to
         /// choose which entity supplies it.
         /// </summary>
-        public static void DefineCommandSQL(ISQLEntity aEntity, AddOneDbParameterHandler3 fnAddOneDbParameter, string sql, SQLType type, params KeyValuePair<Type, Object>[] entitys)
+        public static void DefineCommandSQL(ISQLEntity aEntity, AddOneDbParameterHandler fnAddOneDbParameter, string sql, SQLType type, params KeyValuePair<Type, Object>[] entitys)
         {            
             string[] sps = sql.Split(aEntity is SqlServerSQLEntity ? DbMapper.SPLIT_SQLSERVER_PARAMS_IDENTY : DbMapper.SPLIT_SQL_PARAMS_IDENTY, StringSplitOptions.RemoveEmptyEntries);
             //参数实例
