@@ -119,8 +119,7 @@ namespace DBMapper
 
             // delegateType must match paramTypes and an object return exactly, or CreateDelegate
             // throws.
-            Delegate d = m.CreateDelegate(delegateType);
-            return d;
+            return m.CreateDelegate(delegateType);
         }
 
         /// <summary>
@@ -269,7 +268,6 @@ namespace DBMapper
         {
             // The parameters array is indexed 0..paramCount-1; a shorter array throws
             // IndexOutOfRangeException at call time.
-            Type returnType = methodInfo.ReturnType;
             DynamicMethod dm = new DynamicMethod(
                 string.Format("EMIT_METHODINVOKE_P_{0}", Interlocked.Increment(ref nThunkNumber)),
                 METHODATTR,
@@ -448,7 +446,7 @@ namespace DBMapper
                     handler(Instance, Convert.ToDecimal(Value ?? (Decimal)0));
                     break;
                 case "System.Boolean":
-                    handler(Instance, Convert.ToBoolean(Value ?? (Boolean)false));
+                    handler(Instance, Convert.ToBoolean(Value ?? false));
                     break;
                 case "System.Char":
                     // Char is passed unconverted here, so the value must already be a boxed char.
@@ -516,10 +514,10 @@ namespace DBMapper
                     val = Convert.ToDecimal(Value ?? (Decimal)0);
                     break;
                 case "System.Boolean":
-                    val = Convert.ToBoolean(Value ?? (Boolean)false);
+                    val = Convert.ToBoolean(Value ?? false);
                     break;
                 case "System.Char":
-                    val = Convert.ToChar(Value ?? (Char)'\0');
+                    val = Convert.ToChar(Value ?? '\0');
                     break;
                 case "System.Guid":
                     val = Value == null ? Guid.Empty : new Guid(Value.ToString());

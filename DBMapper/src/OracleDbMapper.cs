@@ -99,9 +99,7 @@ namespace DBMapper
             StringBuilder fields, StringBuilder parameters,
             StringBuilder wheres, T entity)
         {
-            // entType is not used below, and value is read once from the property getter; the
-            // oValue argument is ignored.
-            Type entType = entity.GetType();
+            // The value is read once from the property getter; the oValue argument is ignored.
             object value = property.Getter(entity);
 
             // Insert appends to both the column list and the placeholder list at once, so the two
@@ -176,7 +174,7 @@ namespace DBMapper
             parm.ParameterName = property.Property.Name;
             parm.Direction = ParameterDirection.Input;
             // A null is bound as DBNull, a database null; a null value would leave it unset.
-            parm.Value = (object)value ?? DBNull.Value;
+            parm.Value = value ?? DBNull.Value;
             parm.OracleType = typeMap[property.Property.PropertyType];
 
             return parm;

@@ -45,7 +45,7 @@ namespace DBMapper
 
                 TypeProxy proxy = TypeProxy.Type2Proxy(t);
 
-                T obj = (T)(new T()); ;
+                T obj = new T();
 
                 foreach (PropertyProxy ap in proxy.DicPropertys.Values)
                 {
@@ -138,9 +138,7 @@ namespace DBMapper
 
                 // Wraps the counter back to 1 before it reaches 999999999, so the alias suffix
                 // stays bounded. Calls racing at the limit can get the same value.
-                int result = i < 999999999 ? i : Interlocked.Exchange(ref _Identity, 1);
-
-                return result;
+                return i < 999999999 ? i : Interlocked.Exchange(ref _Identity, 1);
             } 
         }
 

@@ -64,7 +64,6 @@ namespace DBMapper
         /// </summary>
         private SqlParameter AddOneParameter<T>(SQLType type, PropertyProxy property, Object oValue, StringBuilder fields, StringBuilder parameters, StringBuilder wheres, T entity)
         {
-            Type aType = entity.GetType();
             Object value = property.Getter(entity);
             if (type == SQLType.Insert)
             {
